@@ -225,6 +225,7 @@ namespace Core
             {
                 BondCallback = null;
                 BondCallback = s;
+                Module1.Btsdk_RegisterPairingResultCallback(PairingResult);
             }
             catch (Exception e)
             {
@@ -752,6 +753,8 @@ namespace DeviceNames
     class DeviceNameCache
     {
         static string cachedName;
+
+        public static void ll9674(string s) { cachedName = s; }
     }
 }
 
@@ -912,9 +915,40 @@ namespace BSDNETI
 		#endregion
 		#endregion
 
+		#region --------------------------- Initialize -----------------------------------------
+		/// <summary>
+		/// Starts the stack, hands on the activation key, creates General, Phone and Phonebook and
+		/// applies the device name and discovery mode; subscribers get the current state a second later.
+		/// </summary>
+		public static Int32 Initialize(BluetoothInitParams p)
+		{
+			Int32 ret = BTError.NONE;
+			Exception ex = null;
+			try
+			{
+				initParams = p;
+				Flags.LogSettings.LogCallback = LogOutput;
+				Flags.LogSettings.LoggingEnabled = true;
+				if (Module1.Btsdk_Init() != Module1.BTSDK_OK) return ret = BTError.INIT_FAILED;
+				if (Module1.Btsdk_IsBluetoothReady() == 0) return ret = BTError.BS_NOT_INITIALIZED;
+				if (!String.IsNullOrEmpty(p.ActivationKey)) Module1.Btsdk_ActivateSDK(p.ActivationKey);
+				General = new GAPI();
+				Phone = new HF(LogOutput, raise_PhoneEvent, p.AtPollSignalBattery);
+				Phonebook = new PB(LogOutput, raise_PhonebookEvent);
+				General.SetLocalDevName(p.DevName);
+				General.SetConnectability(p.DiscoverableAndPairable, p.DiscoverableAndPairable);
+				initialized = true;
+				new System.Threading.Thread(new System.Threading.ThreadStart(NotifyCurrentState)).Start();
+			}
+			catch (Exception e) { ex = e; NativeStringHelper.anp(ex.Message, ex.StackTrace); }
+			return ret;
+		}
+		#endregion
+
 		#region --------------------------- Logging --------------------------------------------
 		protected static void LogOutput(String s)
 		{
+			raise_LogEvent(s);
 		}
 		#endregion
 
