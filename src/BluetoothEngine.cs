@@ -9,9 +9,17 @@ namespace Core
     partial class BluetoothEngine
     {
         #region Stack results
-        private static int StackResult(int result)
+        internal static int StackResult(int result)
         {
             return (result == Module1.BTSDK_OK) ? BTError.NONE : BTError.OPERATION_FAILED;
+        }
+
+        /// <summary>
+        /// A six-byte device address as "00:11:22:33:44:55".
+        /// </summary>
+        private static string FormatAddress(byte[] address)
+        {
+            return BitConverter.ToString(address).Replace('-', ':');
         }
         #endregion
 
@@ -53,7 +61,7 @@ namespace Core
             {
                 byte[] address = new byte[6];
                 if (Module1.Btsdk_GetLocalDeviceAddress(address) != Module1.BTSDK_OK) return null;
-                localAddress = BitConverter.ToString(address).Replace('-', ':');
+                localAddress = FormatAddress(address);
                 NativeStringHelper.FreeAnsi((sbyte*)nativeHandle.ToPointer());
                 ret = NativeStringHelper.AllocAnsi(localAddress);
                 nativeHandle = new IntPtr(ret);
@@ -99,7 +107,7 @@ namespace Core
                 InquiryInfo info = new InquiryInfo();
                 info.hDevHdl = deviceHandle;
                 if (Module1.Btsdk_GetRemoteDeviceAddress(deviceHandle, address) == Module1.BTSDK_OK)
-                    info.bdaddr = BitConverter.ToString(address).Replace('-', ':');
+                    info.bdaddr = FormatAddress(address);
                 info.bdname = ail(deviceHandle);
                 if (InquiryCallback != null) InquiryCallback(info);
             }

@@ -53,7 +53,7 @@ namespace SdpSearch
         /// </summary>
         public static int ajd(UInt32 hDevHdl)
         {
-            return (Module1.Btsdk_UnPairDevice(hDevHdl) == Module1.BTSDK_OK) ? BTError.NONE : BTError.OPERATION_FAILED;
+            return Core.BluetoothEngine.StackResult(Module1.Btsdk_UnPairDevice(hDevHdl));
         }
     }
 }
