@@ -1035,11 +1035,12 @@ namespace BondRemoval
         {
             try
             {
-                // Any exception from the removal call is swallowed, so callers get no indication
-                // of failure.
                 SdpSearch.SdpSearcher.ajd(deviceHandle);
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                NativeStringHelper.anp(e.Message, e.StackTrace);
+            }
         }
     }
 }
@@ -1182,9 +1183,8 @@ namespace NativeStrings
         }
 
         /// <summary>
-        /// Widens each byte with sign extension, since the source is sbyte; bytes 0x80 to 0xFF
-        /// become 0xFF80 to 0xFFFF rather than 0x0080 to 0x00FF. The destination needs room for the
-        /// source length plus a terminator.
+        /// Widens each byte as unsigned, so bytes 0x80 to 0xFF become 0x0080 to 0x00FF. The
+        /// destination needs room for the source length plus a terminator.
         /// </summary>
         public static unsafe ushort* CopyAnsiToWide(ushort* dest, sbyte* src)
         {
@@ -1193,7 +1193,7 @@ namespace NativeStrings
             {
                 while (*src != 0)
                 {
-                    *dest = (ushort)*src;
+                    *dest = (ushort)(byte)*src;
                     dest++;
                     src++;
                 }
