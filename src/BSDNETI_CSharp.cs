@@ -87,17 +87,17 @@ namespace BSDNETI
 
         public int SetLocalDevName(string strDevName)
         {
-            return BluetoothEngine.aie(strDevName);
+            return BluetoothEngine.SetLocalName(strDevName);
         }
 
         public int SetConnectability(bool pairable, bool discoverable)
         {
-            return BluetoothEngine.aii(pairable, discoverable);
+            return BluetoothEngine.SetDiscoveryMode(pairable, discoverable);
         }
 
         public unsafe string GetLocalDevAddress()
         {
-            var temp = BluetoothEngine.aig();
+            var temp = BluetoothEngine.GetLocalAddress();
             return NativeStringHelper.ll9674(temp);
         }
 
@@ -195,7 +195,7 @@ namespace Core
         #region Pass the Inquiry Handler on, and start inquiry
         static public int StartInquiry(Inquiries.InquiryHandler s)
         {
-            return ahw(Modes.SearchMode.Primary, s);
+            return StartInquiry(Modes.SearchMode.Primary, s);
         }
         #endregion
 
@@ -420,7 +420,7 @@ namespace BSDNETI
                 }
                 else
                 {
-                    ret = BluetoothEngine.ahy();
+                    ret = BluetoothEngine.CancelInquiry();
                     inquiryActive = false;
                     if (reconnectAfterInquiry)
                     {
@@ -563,7 +563,7 @@ namespace BSDNETI
                 // and leaves the stored handle unchanged.
                 if (success && (hDevHdl != 0)) 
                 {
-                    DeviceNames.DeviceNameCache.ll9674(BluetoothEngine.ail(hDevHdl));
+                    DeviceNames.DeviceNameCache.ll9674(BluetoothEngine.GetRemoteDeviceName(hDevHdl));
                     deviceHandle = hDevHdl;
                 }
                 inquiryActive = false;
@@ -654,7 +654,7 @@ namespace BSDNETI
                 handle = s;
             }
 
-            public static void Run() { BluetoothEngine.ahz(handle); }
+            public static void Run() { BluetoothEngine.CloseConnection(handle); }
         }
         #endregion
     }
@@ -1062,7 +1062,7 @@ namespace Teardown
             deviceHandle = p;
         }
 
-        public static void Disconnect() { BluetoothEngine.aij(deviceHandle); }
+        public static void Disconnect() { BluetoothEngine.DisconnectDevice(deviceHandle); }
     }
 }
 #endregion

@@ -24,7 +24,7 @@ namespace Core
         #endregion
 
         #region Local device
-        public static int aie(string name)
+        public static int SetLocalName(string name)
         {
             int ret = BTError.OPERATION_FAILED;
             try
@@ -36,7 +36,7 @@ namespace Core
             return ret;
         }
 
-        public static int aii(bool pairable, bool discoverable)
+        public static int SetDiscoveryMode(bool pairable, bool discoverable)
         {
             int ret = BTError.OPERATION_FAILED;
             try
@@ -54,7 +54,7 @@ namespace Core
         /// The local address as "00:11:22:33:44:55" in native ANSI memory that the engine keeps
         /// until the next call; null when the stack gives none.
         /// </summary>
-        public static unsafe sbyte* aig()
+        public static unsafe sbyte* GetLocalAddress()
         {
             sbyte* ret = null;
             try
@@ -72,7 +72,7 @@ namespace Core
         #endregion
 
         #region Device discovery
-        private static int ahw(Modes.SearchMode mode, Inquiries.InquiryHandler s)
+        private static int StartInquiry(Modes.SearchMode mode, Inquiries.InquiryHandler s)
         {
             int ret = BTError.OPERATION_FAILED;
             try
@@ -87,7 +87,7 @@ namespace Core
             return ret;
         }
 
-        public static int ahy()
+        public static int CancelInquiry()
         {
             int ret = BTError.OPERATION_FAILED;
             try
@@ -108,7 +108,7 @@ namespace Core
                 info.hDevHdl = deviceHandle;
                 if (Module1.Btsdk_GetRemoteDeviceAddress(deviceHandle, address) == Module1.BTSDK_OK)
                     info.bdaddr = FormatAddress(address);
-                info.bdname = ail(deviceHandle);
+                info.bdname = GetRemoteDeviceName(deviceHandle);
                 if (InquiryCallback != null) InquiryCallback(info);
             }
             catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
@@ -128,7 +128,7 @@ namespace Core
         #endregion
 
         #region Remote devices and connections
-        public static string ail(uint deviceHandle)
+        public static string GetRemoteDeviceName(uint deviceHandle)
         {
             StringBuilder name = new StringBuilder(248);
             try
@@ -148,7 +148,7 @@ namespace Core
             catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
         }
 
-        public static int ahz(uint connectionHandle)
+        public static int CloseConnection(uint connectionHandle)
         {
             int ret = BTError.OPERATION_FAILED;
             try
@@ -159,7 +159,7 @@ namespace Core
             return ret;
         }
 
-        public static int aij(uint deviceHandle)
+        public static int DisconnectDevice(uint deviceHandle)
         {
             int ret = BTError.OPERATION_FAILED;
             try

@@ -88,7 +88,7 @@ namespace BSDNETI
                 UpdateHfState(PhoneEvent.BT_HF_EVENT_STATE_CHANGE, PhoneState.BT_HF_STATE_NOT_CONNECTED, 0, null);
                 return BTError.OPERATION_FAILED;
             }
-            deviceName = BluetoothEngine.ail(hDevHdl);
+            deviceName = BluetoothEngine.GetRemoteDeviceName(hDevHdl);
             UpdateHfState(PhoneEvent.BT_HF_EVENT_STATE_CHANGE, PhoneState.BT_HF_STATE_STANDBY, hDevHdl, deviceName);
             Log("Connected to " + deviceName);
             MissedCalls = ReadCallList("MC");
