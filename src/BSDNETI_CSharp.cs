@@ -98,7 +98,7 @@ namespace BSDNETI
         public unsafe string GetLocalDevAddress()
         {
             var temp = BluetoothEngine.GetLocalAddress();
-            return NativeStringHelper.ll9674(temp);
+            return NativeStringHelper.AnsiToString(temp);
         }
 
         public void Dispose()
@@ -212,7 +212,7 @@ namespace Core
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
         #endregion
@@ -230,7 +230,7 @@ namespace Core
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
         #endregion
@@ -382,7 +382,7 @@ namespace BSDNETI
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
 
@@ -437,7 +437,7 @@ namespace BSDNETI
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
             return ret;
         }
@@ -460,7 +460,7 @@ namespace BSDNETI
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
 
@@ -475,7 +475,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
 
@@ -511,7 +511,7 @@ namespace BSDNETI
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
         #endregion
@@ -543,7 +543,7 @@ namespace BSDNETI
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
 
@@ -588,7 +588,7 @@ namespace BSDNETI
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
         #endregion
@@ -821,7 +821,7 @@ namespace BSDNETI
 				}
 				*(data + *hld) = 0;
 			}
-			catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+			catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
 		}
 		#endregion
 
@@ -940,7 +940,7 @@ namespace BSDNETI
 				initialized = true;
 				new System.Threading.Thread(new System.Threading.ThreadStart(NotifyCurrentState)).Start();
 			}
-			catch (Exception e) { ex = e; NativeStringHelper.anp(ex.Message, ex.StackTrace); }
+			catch (Exception e) { ex = e; NativeStringHelper.LogError(ex.Message, ex.StackTrace); }
 			return ret;
 		}
 		#endregion
@@ -969,7 +969,7 @@ namespace BSDNETI
 				info.hf_state = Phone.State;
 				raise_PhoneEvent(info);
 			}
-			catch (Exception e) { ex = e; NativeStringHelper.anp(ex.Message, ex.StackTrace); }
+			catch (Exception e) { ex = e; NativeStringHelper.LogError(ex.Message, ex.StackTrace); }
 		}
 		#endregion
 
@@ -1039,7 +1039,7 @@ namespace BondRemoval
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
     }
@@ -1177,7 +1177,7 @@ namespace NativeStrings
             }
             catch (Exception e)
             {
-                anp(e.Message, e.StackTrace);
+                LogError(e.Message, e.StackTrace);
             }
             return start;
         }
@@ -1201,7 +1201,7 @@ namespace NativeStrings
             }
             catch (Exception e)
             {
-                anp(e.Message, e.StackTrace);
+                LogError(e.Message, e.StackTrace);
             }
             return start;
         }
@@ -1219,7 +1219,7 @@ namespace NativeStrings
             }
             catch (Exception e)
             {
-                anp(e.Message, e.StackTrace);
+                LogError(e.Message, e.StackTrace);
             }
             return null;
         }
@@ -1237,7 +1237,7 @@ namespace NativeStrings
             }
             catch (Exception e)
             {
-                anp(e.Message, e.StackTrace);
+                LogError(e.Message, e.StackTrace);
             }
             return null;
         }
@@ -1254,7 +1254,7 @@ namespace NativeStrings
             }
             catch (Exception e)
             {
-                anp(e.Message, e.StackTrace);
+                LogError(e.Message, e.StackTrace);
             }
         }
 
@@ -1267,7 +1267,7 @@ namespace NativeStrings
             }
             catch (Exception e)
             {
-                anp(e.Message, e.StackTrace);
+                LogError(e.Message, e.StackTrace);
             }
         }
     }
@@ -1326,7 +1326,7 @@ namespace SdpSearch
             catch (Exception e)
             {
                 ex = e;
-                NativeStringHelper.anp(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
             }
         }
         public static int StartSearch(UInt32 hDevHdl, ServiceSearchHandler CalleeMethod)

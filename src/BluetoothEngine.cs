@@ -32,7 +32,7 @@ namespace Core
                 localName = name;
                 ret = StackResult(Module1.Btsdk_SetLocalName(name));
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return ret;
         }
 
@@ -46,7 +46,7 @@ namespace Core
                 if (discoverable) mode |= Module1.BTSDK_GENERAL_DISCOVERABLE;
                 ret = StackResult(Module1.Btsdk_SetDiscoveryMode(mode));
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return ret;
         }
 
@@ -66,7 +66,7 @@ namespace Core
                 ret = NativeStringHelper.AllocAnsi(localAddress);
                 nativeHandle = new IntPtr(ret);
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return ret;
         }
         #endregion
@@ -83,7 +83,7 @@ namespace Core
                 ret = StackResult(Module1.Btsdk_StartDeviceDiscovery());
                 inquiryActive = (ret == BTError.NONE);
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return ret;
         }
 
@@ -95,7 +95,7 @@ namespace Core
                 ret = StackResult(Module1.Btsdk_StopDeviceDiscovery());
                 inquiryActive = false;
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return ret;
         }
 
@@ -111,7 +111,7 @@ namespace Core
                 info.bdname = GetRemoteDeviceName(deviceHandle);
                 if (InquiryCallback != null) InquiryCallback(info);
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
         }
 
         private static void InquiryComplete()
@@ -123,7 +123,7 @@ namespace Core
                 info.complete = true;
                 if (InquiryCallback != null) InquiryCallback(info);
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
         }
         #endregion
 
@@ -135,7 +135,7 @@ namespace Core
             {
                 Module1.Btsdk_GetRemoteDeviceName(deviceHandle, name);
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return name.ToString();
         }
 
@@ -145,7 +145,7 @@ namespace Core
             {
                 if (BondCallback != null) BondCallback(deviceHandle, result == Module1.BTSDK_OK);
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
         }
 
         public static int CloseConnection(uint connectionHandle)
@@ -155,7 +155,7 @@ namespace Core
             {
                 ret = StackResult(Module1.Btsdk_Disconnect(connectionHandle));
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return ret;
         }
 
@@ -166,7 +166,7 @@ namespace Core
             {
                 ret = StackResult(Module1.Btsdk_DisconnectDevice(deviceHandle));
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return ret;
         }
         #endregion

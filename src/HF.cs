@@ -26,7 +26,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
 
@@ -54,7 +54,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
             return ret;
         }
@@ -72,7 +72,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
             pollConnectActive = false;
         }
@@ -157,7 +157,7 @@ namespace BSDNETI
             catch (Exception e)
             {
                 ret = BTError.OPERATION_FAILED;
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
             return ret;
         }
@@ -177,7 +177,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
         #endregion
@@ -198,7 +198,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
             return ret;
         }
@@ -216,7 +216,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
         #endregion
@@ -261,7 +261,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
             signalPollRunning = false;
         }

@@ -9,7 +9,7 @@ namespace NativeStrings
         /// <summary>
         /// Native ANSI string to managed string; null for a null pointer.
         /// </summary>
-        public static unsafe string ll9674(sbyte* s)
+        public static unsafe string AnsiToString(sbyte* s)
         {
             try
             {
@@ -17,7 +17,7 @@ namespace NativeStrings
             }
             catch (Exception e)
             {
-                anp(e.Message, e.StackTrace);
+                LogError(e.Message, e.StackTrace);
             }
             return null;
         }
@@ -25,7 +25,7 @@ namespace NativeStrings
         /// <summary>
         /// Hands a caught error on to the log callback while logging is enabled.
         /// </summary>
-        public static void anp(string message, string stackTrace)
+        public static void LogError(string message, string stackTrace)
         {
             if (Flags.LogSettings.LoggingEnabled && (Flags.LogSettings.LogCallback != null))
                 Flags.LogSettings.LogCallback(message + Environment.NewLine + stackTrace);

@@ -34,7 +34,7 @@ namespace BSDNETI
                     Environment.SpecialFolderOption.Create), "BSDNETI");
                 Directory.CreateDirectory(folder);
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             return folder;
         }
         #endregion
@@ -71,7 +71,7 @@ namespace BSDNETI
                 if (PbLogEvent != null) PbLogEvent("Read " + Contacts.Length + " contacts from " + Folder);
                 raise_PbEvent();
             }
-            catch (Exception e) { NativeStringHelper.anp(e.Message, e.StackTrace); }
+            catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
             finally { Marshal.FreeHGlobal(new IntPtr(buffer)); }
         }
 

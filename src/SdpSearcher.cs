@@ -42,7 +42,7 @@ namespace SdpSearch
             }
             catch (Exception e)
             {
-                NativeStringHelper.anp(e.Message, e.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
             searching = false;
             return ret;
