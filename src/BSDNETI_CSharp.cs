@@ -320,7 +320,7 @@ namespace BSDNETI
         public HF(LogHandler s, PhoneEventHandler HfEventHandler, bool atPollSigBat)
         {
             RegisterEventHandler(HfEventHandler);
-            alj(s);
+            Setup(s);
             pollSignalBattery = atPollSigBat;
         }
 
@@ -352,7 +352,7 @@ namespace BSDNETI
         /// <summary>
         /// Connect to the bonded device
         /// </summary>
-        public Int32 Connect(bool poll) { return ll9674(deviceHandle, poll); }
+        public Int32 Connect(bool poll) { return ConnectDevice(deviceHandle, poll); }
 
         public void CancelPollConnect()
         {
@@ -563,7 +563,7 @@ namespace BSDNETI
                 // and leaves the stored handle unchanged.
                 if (success && (hDevHdl != 0)) 
                 {
-                    DeviceNames.DeviceNameCache.ll9674(BluetoothEngine.GetRemoteDeviceName(hDevHdl));
+                    DeviceNames.DeviceNameCache.SetName(BluetoothEngine.GetRemoteDeviceName(hDevHdl));
                     deviceHandle = hDevHdl;
                 }
                 inquiryActive = false;
@@ -631,14 +631,14 @@ namespace BSDNETI
                 number = String.Copy(s);
             }
 
-            public static void Run() { alr(number); }
+            public static void Run() { DialNumber(number); }
         }
 
 
         private class PollTask
         {
             public PollTask() { }
-            public static void Run() { als(); }
+            public static void Run() { PollSignalBattery(); }
         }
 
         /// <summary>
@@ -754,7 +754,7 @@ namespace DeviceNames
     {
         static string cachedName;
 
-        public static void ll9674(string s) { cachedName = s; }
+        public static void SetName(string s) { cachedName = s; }
     }
 }
 
@@ -779,26 +779,26 @@ namespace BSDNETI
             PbLogEvent = s;
 			pbEventHandler = PbHndlr;
             Contacts = new Contact[0];
-			amm();
+			ReadContacts();
         }
 		#endregion
 
 		#region Refresh
 		public void Refresh()
         {
-            amm();
+            ReadContacts();
         }
 		#endregion
 
         #region properties: "Phonebook.Folder"
         public static string Folder
         {
-            get { return ll9674(); }
+            get { return GetFolder(); }
         }
 		#endregion
 
         #region API's for internal use
-		private static unsafe void ConsumeBuffer(bh.el* buffer, uint count)
+		private static unsafe void ConsumeBuffer(PhonebookBuffer* buffer, uint count)
 		{
 			try
 			{
@@ -1035,7 +1035,7 @@ namespace BondRemoval
         {
             try
             {
-                SdpSearch.SdpSearcher.ajd(deviceHandle);
+                SdpSearch.SdpSearcher.UnpairDevice(deviceHandle);
             }
             catch (Exception e)
             {
@@ -1331,7 +1331,7 @@ namespace SdpSearch
         }
         public static int StartSearch(UInt32 hDevHdl, ServiceSearchHandler CalleeMethod)
         {
-            return aiz(hDevHdl, CalleeMethod, true);
+            return SearchServices(hDevHdl, CalleeMethod, true);
         }
         /// <summary>
         /// Search SDP for services on hDevHdl
@@ -1339,7 +1339,7 @@ namespace SdpSearch
         public static int StartBackgroundSearch(UInt32 hDevHdl)
         {
             // Starts the same search as StartSearch but with no callback.
-            return aiz(hDevHdl, null, true);
+            return SearchServices(hDevHdl, null, true);
         }
 
         protected static event ServiceSearchHandler SdpSearch

@@ -13,7 +13,7 @@ namespace BSDNETI
         private const int SignalPollInterval = 500;
 
         #region Setup
-        private void alj(LogHandler s)
+        private void Setup(LogHandler s)
         {
             try
             {
@@ -37,7 +37,7 @@ namespace BSDNETI
         #endregion
 
         #region Connect
-        private Int32 ll9674(UInt32 hDevHdl, bool poll)
+        private Int32 ConnectDevice(UInt32 hDevHdl, bool poll)
         {
             Int32 ret = BTError.NONE;
             try
@@ -203,7 +203,7 @@ namespace BSDNETI
             return ret;
         }
 
-        private static void alr(string number)
+        private static void DialNumber(string number)
         {
             try
             {
@@ -227,7 +227,7 @@ namespace BSDNETI
         /// signal, roam, battchg) and reports each change until polling is switched off or the
         /// connection ends.
         /// </summary>
-        private static void als()
+        private static void PollSignalBattery()
         {
             try
             {

@@ -6,12 +6,12 @@ using System.Runtime.InteropServices;
 using System.Text;
 
 #region ------------------- Phonebook read buffer ---------------------------
-namespace bh
+namespace BSDNETI
 {
     /// <summary>
     /// The phonebook read buffer: 65,536 data bytes, then the Int32 count of bytes held.
     /// </summary>
-    internal unsafe struct el
+    internal unsafe struct PhonebookBuffer
     {
         public fixed byte data[65536];
         public Int32 held;
@@ -25,7 +25,7 @@ namespace BSDNETI
     public partial class PB
     {
         #region Phonebook folder
-        private static string ll9674()
+        private static string GetFolder()
         {
             string folder = null;
             try
@@ -44,10 +44,10 @@ namespace BSDNETI
         /// Reads every *.vcf in Folder through one buffer that never holds more than 65,535 bytes,
         /// taking each whole card from its front.
         /// </summary>
-        private unsafe void amm()
+        private unsafe void ReadContacts()
         {
             List<Contact> contacts = new List<Contact>();
-            bh.el* buffer = (bh.el*)Marshal.AllocHGlobal(sizeof(bh.el));
+            PhonebookBuffer* buffer = (PhonebookBuffer*)Marshal.AllocHGlobal(sizeof(PhonebookBuffer));
             try
             {
                 byte[] chunk = new byte[65535];
@@ -75,7 +75,7 @@ namespace BSDNETI
             finally { Marshal.FreeHGlobal(new IntPtr(buffer)); }
         }
 
-        private static unsafe void TakeCards(bh.el* buffer, List<Contact> contacts)
+        private static unsafe void TakeCards(PhonebookBuffer* buffer, List<Contact> contacts)
         {
             int end;
             while ((end = new ReadOnlySpan<byte>(buffer->data, buffer->held).IndexOf("END:VCARD"u8)) >= 0)

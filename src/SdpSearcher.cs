@@ -11,7 +11,7 @@ namespace SdpSearch
         /// Browses the device's services, fills an SdpInfo and raises it through SdpSearch. Both
         /// callers wait for the result, so the browse runs on the caller's thread.
         /// </summary>
-        private static int aiz(UInt32 hDevHdl, ServiceSearchHandler CalleeMethod, bool wait)
+        private static int SearchServices(UInt32 hDevHdl, ServiceSearchHandler CalleeMethod, bool wait)
         {
             int ret = BTError.OPERATION_FAILED;
             try
@@ -51,7 +51,7 @@ namespace SdpSearch
         /// <summary>
         /// Removes the pairing with the device from the stack.
         /// </summary>
-        public static int ajd(UInt32 hDevHdl)
+        public static int UnpairDevice(UInt32 hDevHdl)
         {
             return Core.BluetoothEngine.StackResult(Module1.Btsdk_UnPairDevice(hDevHdl));
         }
