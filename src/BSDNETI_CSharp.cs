@@ -111,7 +111,7 @@ namespace BSDNETI
 
 #region -------------------- INQUIRY CALLBACK & DELEGATE ------------------------------
 namespace Inquiries
-{ internal delegate void InquiryHandler(InquiryInfo i1); }
+{ internal delegate void InquiryHandler(InquiryInfo info); }
 
 namespace Payloads
 {
@@ -148,7 +148,7 @@ namespace Resolvers
 
 namespace Callbacks
 {
-    internal delegate void BondResultCallback(uint p0, [MarshalAs(UnmanagedType.U1)] bool p1);
+    internal delegate void BondResultCallback(uint deviceHandle, [MarshalAs(UnmanagedType.U1)] bool success);
 }
 #endregion
 
@@ -193,21 +193,21 @@ namespace Core
 
         #region ---------------------- PUBLIC METHODS -------------------------------------
         #region Pass the Inquiry Handler on, and start inquiry
-        static public int StartInquiry(Inquiries.InquiryHandler s)
+        static public int StartInquiry(Inquiries.InquiryHandler handler)
         {
-            return StartInquiry(Modes.SearchMode.Primary, s);
+            return StartInquiry(Modes.SearchMode.Primary, handler);
         }
         #endregion
 
 
         #region Register the address resolver
-        public static void SetAddressResolver(Resolvers.AddressResolver s)
+        public static void SetAddressResolver(Resolvers.AddressResolver resolver)
         {
             Exception ex = null;
             try
             {
                 AddressResolver = null;
-                AddressResolver = s;
+                AddressResolver = resolver;
             }
             catch (Exception e)
             {
@@ -218,13 +218,13 @@ namespace Core
         #endregion
 
         #region Register the bond result callback
-        public static void SetBondCallback(Callbacks.BondResultCallback s)
+        public static void SetBondCallback(Callbacks.BondResultCallback callback)
         {
             Exception ex = null;
             try
             {
                 BondCallback = null;
-                BondCallback = s;
+                BondCallback = callback;
                 Module1.Btsdk_RegisterPairingResultCallback(PairingResult);
             }
             catch (Exception e)
@@ -356,11 +356,11 @@ namespace BSDNETI
 
         public void CancelPollConnect()
         {
-            Int32 a1;
+            Int32 waits;
             Exception ex = null;
             try
             {
-                a1 = 0;
+                waits = 0;
                 // Must be cleared before waiting, since the poll thread is expected to exit when
                 // this flag turns false.
                 keepPolling = false;
@@ -370,12 +370,12 @@ namespace BSDNETI
                     {
                         // Waits at most 100 x 25 ms, about 2.5 seconds, for the poll thread to
                         // notice keepPolling is false before giving up.
-                        if (a1++ >= 100) break;
+                        if (waits++ >= 100) break;
                         else System.Threading.Thread.Sleep(25);
                     }
                     // Only reached when the thread did not stop within the wait; the reference is
                     // cleared in both cases so a later Connect can start a new poll thread.
-                    if (a1 >= 100) pollThread.Abort();
+                    if (waits >= 100) pollThread.Abort();
                     pollThread = null;
                 }
             }
@@ -649,9 +649,9 @@ namespace BSDNETI
         {
             static uint handle;
 
-            public CloseTask(uint s)
+            public CloseTask(uint connectionHandle)
             {
-                handle = s;
+                handle = connectionHandle;
             }
 
             public static void Run() { BluetoothEngine.CloseConnection(handle); }
@@ -805,21 +805,21 @@ namespace BSDNETI
 				byte* data = (byte*)buffer;
 				// The byte count of live data is held as an Int32 at offset 65536 from the start
 				// of the buffer, so the data area is 65536 bytes and the count sits just past it.
-				Int32* hld = (Int32*)(data + 65536);
+				Int32* held = (Int32*)(data + 65536);
 				uint length;
 
-				length = (uint)*hld;
+				length = (uint)*held;
 				// Consuming at least as many bytes as are held empties the buffer; no move is
 				// needed and the count must not go negative.
-				if (count >= length) *hld = 0;
+				if (count >= length) *held = 0;
 				else
 				{
 					// Shifts the unconsumed tail to the front. Example: with 100 bytes held and 30
 					// consumed, bytes 30..99 move to 0..69 and the count becomes 70.
 					Module1.memmove(data, data + count, (length - count));
-					*hld -= (Int32)count;
+					*held -= (Int32)count;
 				}
-				*(data + *hld) = 0;
+				*(data + *held) = 0;
 			}
 			catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
 		}
@@ -1027,9 +1027,9 @@ namespace BondRemoval
     {
         private uint deviceHandle;
 
-        public BondRemover(uint q)
+        public BondRemover(uint handle)
         {
-            deviceHandle = q;
+            deviceHandle = handle;
         }
         public void Remove()
         {
@@ -1057,9 +1057,9 @@ namespace Teardown
         /// The handle is stored statically, so Disconnect acts on the handle given to the last
         /// constructed instance.
         /// </summary>
-        public DeviceDisconnector(uint p)
+        public DeviceDisconnector(uint handle)
         {
-            deviceHandle = p;
+            deviceHandle = handle;
         }
 
         public static void Disconnect() { BluetoothEngine.DisconnectDevice(deviceHandle); }
@@ -1350,9 +1350,9 @@ namespace SdpSearch
             remove { searchCallback -= value; }
         }
 
-        protected static void raise_SdpSearchCb(SdpInfo s)
+        protected static void raise_SdpSearchCb(SdpInfo info)
         {
-            if (searchCallback != null) searchCallback(s);
+            if (searchCallback != null) searchCallback(info);
         }
     }
 }

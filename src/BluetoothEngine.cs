@@ -72,12 +72,12 @@ namespace Core
         #endregion
 
         #region Device discovery
-        private static int StartInquiry(Modes.SearchMode mode, Inquiries.InquiryHandler s)
+        private static int StartInquiry(Modes.SearchMode mode, Inquiries.InquiryHandler handler)
         {
             int ret = BTError.OPERATION_FAILED;
             try
             {
-                InquiryCallback = s;
+                InquiryCallback = handler;
                 Module1.Btsdk_RegisterInquiryResultCallback(InquiryResult);
                 Module1.Btsdk_RegisterInquiryCompleteCallback(InquiryComplete);
                 ret = StackResult(Module1.Btsdk_StartDeviceDiscovery());

@@ -13,11 +13,11 @@ namespace BSDNETI
         private const int SignalPollInterval = 500;
 
         #region Setup
-        private void Setup(LogHandler s)
+        private void Setup(LogHandler log)
         {
             try
             {
-                logHandler = s;
+                logHandler = log;
                 instance = this;
                 BluetoothEngine.SetBondCallback(new Callbacks.BondResultCallback(HFRE_Bond_Event));
                 ready = (Module1.Btsdk_IsSDKInitialized() != 0) && (Module1.Btsdk_IsBluetoothReady() != 0);
@@ -100,10 +100,10 @@ namespace BSDNETI
             return BTError.NONE;
         }
 
-        private static void HFRE_Sdp_Event(SdpInfo s)
+        private static void HFRE_Sdp_Event(SdpInfo info)
         {
-            sdpInfo = s;
-            serviceFound = s.hf;
+            sdpInfo = info;
+            serviceFound = info.hf;
         }
 
         /// <summary>
