@@ -97,8 +97,7 @@ namespace BSDNETI
 
         public unsafe string GetLocalDevAddress()
         {
-            var temp = BluetoothEngine.GetLocalAddress();
-            return NativeStringHelper.AnsiToString(temp);
+            return NativeStringHelper.AnsiToString(BluetoothEngine.GetLocalAddress());
         }
 
         public void Dispose()
@@ -203,7 +202,6 @@ namespace Core
         #region Register the address resolver
         public static void SetAddressResolver(Resolvers.AddressResolver resolver)
         {
-            Exception ex = null;
             try
             {
                 AddressResolver = null;
@@ -211,8 +209,7 @@ namespace Core
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
         #endregion
@@ -220,7 +217,6 @@ namespace Core
         #region Register the bond result callback
         public static void SetBondCallback(Callbacks.BondResultCallback callback)
         {
-            Exception ex = null;
             try
             {
                 BondCallback = null;
@@ -229,8 +225,7 @@ namespace Core
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
         #endregion
@@ -339,14 +334,14 @@ namespace BSDNETI
         {
             // Relies on the enum order: every state from standby upward, including no service and
             // all call states, counts as connected.
-            get { return (CurrentHfState >= PhoneState.BT_HF_STATE_STANDBY) ? true : false; }
+            get { return CurrentHfState >= PhoneState.BT_HF_STATE_STANDBY; }
         }
 
         public bool InBandRingTone
         {
             // Reports an in-band ring tone only while connected and when the phone has not
             // disabled it.
-            get { return ((CurrentHfState >= PhoneState.BT_HF_STATE_STANDBY) && (!inBandRingDisabled)) ? true : false; }
+            get { return (CurrentHfState >= PhoneState.BT_HF_STATE_STANDBY) && (!inBandRingDisabled); }
         }
 
         /// <summary>
@@ -357,7 +352,6 @@ namespace BSDNETI
         public void CancelPollConnect()
         {
             Int32 waits;
-            Exception ex = null;
             try
             {
                 waits = 0;
@@ -381,8 +375,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
 
@@ -396,10 +389,7 @@ namespace BSDNETI
         /// </summary>
         public Int32 Search(bool cancel)
         {
-            Int32 ret = 0;
-            Exception ex = null;
-
-            ret = 0;
+            Int32 ret = BTError.NONE;
 
             try
             {
@@ -436,8 +426,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
             return ret;
         }
@@ -448,8 +437,6 @@ namespace BSDNETI
         /// </summary>
         public void RegisterEventHandler(PhoneEventHandler HfEventHandler)
         {
-            Exception ex = null;
-
             try
             {
                 if (HfEventHandler != null) HandsfreeEventCb += HfEventHandler;
@@ -459,8 +446,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
 
@@ -484,9 +470,6 @@ namespace BSDNETI
         /// </summary>
         public void AtPollSignalBattery(bool on)
         {
-            Exception ex = null;
-            PollTask hfp = null;
-
             try
             {
                 if (on)
@@ -500,8 +483,6 @@ namespace BSDNETI
                         if (CurrentHfState < PhoneState.BT_HF_STATE_STANDBY) return;
                         if (Module1.Btsdk_IsSDKInitialized() == 0) return;
                         if (Module1.Btsdk_IsBluetoothReady() == 0) return;
-                        // The instance is not used further; PollTask.Run is static.
-                        hfp = new PollTask();
                         signalPollThread = new System.Threading.Thread(new System.Threading.ThreadStart(PollTask.Run));
                         signalPollThread.Start();
                     }
@@ -510,8 +491,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
         #endregion
@@ -521,7 +501,6 @@ namespace BSDNETI
         protected static void UpdateHfState(PhoneEvent hfEvent, PhoneState hfState, UInt32 intData, UInt32 intExData, String strData)
         {
             PhoneInfo info = null;
-            Exception ex = null;
 
             try
             {
@@ -542,8 +521,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
 
@@ -555,7 +533,6 @@ namespace BSDNETI
         protected static void HFRE_Bond_Event(UInt32 hDevHdl, bool success)
         { 
             PhoneInfo info = null;
-            Exception ex= null;
 
             try
             {
@@ -587,8 +564,7 @@ namespace BSDNETI
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
         #endregion
@@ -627,8 +603,7 @@ namespace BSDNETI
 
             public DialTask(string s)
             {
-                // Copies the number so the task holds its own string instance.
-                number = String.Copy(s);
+                number = s;
             }
 
             public static void Run() { DialNumber(number); }
@@ -923,7 +898,6 @@ namespace BSDNETI
 		public static Int32 Initialize(BluetoothInitParams p)
 		{
 			Int32 ret = BTError.NONE;
-			Exception ex = null;
 			try
 			{
 				initParams = p;
@@ -940,7 +914,7 @@ namespace BSDNETI
 				initialized = true;
 				new System.Threading.Thread(new System.Threading.ThreadStart(NotifyCurrentState)).Start();
 			}
-			catch (Exception e) { ex = e; NativeStringHelper.LogError(ex.Message, ex.StackTrace); }
+			catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
 			return ret;
 		}
 		#endregion
@@ -960,7 +934,6 @@ namespace BSDNETI
 		private static void NotifyCurrentState()
 		{
 			PhoneInfo info;
-			Exception ex = null;
 			try
 			{
 				System.Threading.Thread.Sleep(1000);
@@ -969,7 +942,7 @@ namespace BSDNETI
 				info.hf_state = Phone.State;
 				raise_PhoneEvent(info);
 			}
-			catch (Exception e) { ex = e; NativeStringHelper.LogError(ex.Message, ex.StackTrace); }
+			catch (Exception e) { NativeStringHelper.LogError(e.Message, e.StackTrace); }
 		}
 		#endregion
 
@@ -1314,7 +1287,6 @@ namespace SdpSearch
 
         public static void ClearState()
         {
-            Exception ex = null;
             try
             {
                 // Does nothing unless a search is in progress; otherwise drops the log sink and
@@ -1325,8 +1297,7 @@ namespace SdpSearch
             }
             catch (Exception e)
             {
-                ex = e;
-                NativeStringHelper.LogError(ex.Message, ex.StackTrace);
+                NativeStringHelper.LogError(e.Message, e.StackTrace);
             }
         }
         public static int StartSearch(UInt32 hDevHdl, ServiceSearchHandler CalleeMethod)
