@@ -25,13 +25,10 @@ namespace BSDNETI
         /// upward from each base.
         /// </summary>
         public const Int32 OPERATION_FAILED = 4096;
-        public const Int32 INCORRECT_STATE = 4096 + 1;
+        public const Int32 INCORRECT_STATE = OPERATION_FAILED + 1;
         public const Int32 INIT_FAILED = 8192;                                //!< Failed to Init
-        public const Int32 BS_NOT_INITIALIZED = 8192 + 1;                        //!< Bluetooth is not initialized
-        /// <summary>
-        /// Derived from 40864 + 128, giving 40992.
-        /// </summary>
-        public const Int32 INVALID_PHONE_NUMBER = 40864 + 128;
+        public const Int32 BS_NOT_INITIALIZED = INIT_FAILED + 1;                        //!< Bluetooth is not initialized
+        public const Int32 INVALID_PHONE_NUMBER = 40992;
         public const Int32 DEVICE_ALREADY_CONNECTED = 41056;                 //!< DEVICE ALREADY CONNECTED
         public const Int32 ALREADY_POLLING_HFCONN = 41057;                  //!< Already Polling Handsfree Connection
     }
@@ -393,8 +390,8 @@ namespace BSDNETI
 
             try
             {
-                // Returns 1 without touching the stack while the handsfree unit is not ready.
-                if (!ready) return ret = 1;
+                // Returns GENERIC without touching the stack while the handsfree unit is not ready.
+                if (!ready) return ret = BTError.GENERIC;
                 if (!cancel)
                 {
                     // An inquiry cannot run while a connection poll is active, so the poll is
